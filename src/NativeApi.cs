@@ -49,14 +49,14 @@ internal sealed class NativeApi : IDisposable {
   /// Every authorized call fails locally once the session has lapsed. SignOut also drops the stale
   /// token, so it is never sent.
   /// </summary>
-  async Task<Dictionary<string, object>> Authorized(HttpMethod method, string path, object body, CancellationToken cancellation) { if (!SignedIn) { SignOut(); throw new InvalidOperationException("Sign in to TordaTra first."); } using (var request = new HttpRequestMessage(method, "https://tordatra.com" + path)) { request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", idToken); if (body != null) request.Content = new StringContent(json.Serialize(body), Encoding.UTF8, "application/json"); return await Read(request, cancellation).ConfigureAwait(false); } }
+  async Task<Dictionary<string, object>> Authorized(HttpMethod method, string path, object body, CancellationToken cancellation) { if (!SignedIn) { SignOut(); throw new InvalidOperationException("Sign in to TordaTra first."); } using (var request = new HttpRequestMessage(method, PublicConfig.ServiceUrl + path)) { request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", idToken); if (body != null) request.Content = new StringContent(json.Serialize(body), Encoding.UTF8, "application/json"); return await Read(request, cancellation).ConfigureAwait(false); } }
   public async Task SignIn(string apiKey, string email, string password, CancellationToken token) {
     if (string.IsNullOrWhiteSpace(apiKey)) throw new InvalidOperationException("Firebase public app configuration is missing.");
     if (string.IsNullOrWhiteSpace(email) || String.IsNullOrEmpty(password)) throw new InvalidOperationException("Enter email and password.");
     // The old session is cleared first, so a failed or cancelled sign-in never leaves the previous
     // token in use.
     SignOut(); var value = new { email = email.Trim(), password = password, returnSecureToken = true };
-    using (var request = new HttpRequestMessage(HttpMethod.Post, "https://identitytoolkit.googleapis.com/v1/accounts:signInWithPassword?key=" + Uri.EscapeDataString(apiKey)) )
+    using (var request = new HttpRequestMessage(HttpMethod.Post, PublicConfig.IdentityUrl + "/v1/accounts:signInWithPassword?key=" + Uri.EscapeDataString(apiKey)) )
     {
       request.Content = new StringContent(json.Serialize(value), Encoding.UTF8, "application/json");
       var response = await Read(request, token).ConfigureAwait(false);
@@ -82,7 +82,7 @@ internal sealed class NativeApi : IDisposable {
     // 1 to 4,000 characters of non-blank content.
     if (messages == null || messages.Count == 0 || messages.Count > 12) throw new ArgumentException("Invalid conversation length.");
     foreach (Dictionary<string, string> message in messages) { if (!message.ContainsKey("role") || !message.ContainsKey("content") || (message["role"] != "user" && message["role"] != "assistant") || string.IsNullOrWhiteSpace(message["content"]) || message["content"].Length > 4000) throw new ArgumentException("Messages must contain 1 to 4,000 characters."); }
-    using (var request = new HttpRequestMessage(HttpMethod.Post, "https://tordatra.com/api/v1/chat"))
+    using (var request = new HttpRequestMessage(HttpMethod.Post, PublicConfig.ServiceUrl + "/api/v1/chat"))
     {
       request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", idToken);
       request.Content = new StringContent(

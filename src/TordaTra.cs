@@ -6,6 +6,8 @@ using Rec = System.Speech.Recognition;
 static class PublicConfig
 {
     public const string FirebaseApiKey = "YOUR_FIREBASE_API_KEY";
+    public static readonly string ServiceUrl = Environment.GetEnvironmentVariable("TORDATRA_SERVICE_URL") ?? "https://tordatra.com";
+    public static readonly string IdentityUrl = Environment.GetEnvironmentVariable("TORDATRA_IDENTITY_URL") ?? "https://identitytoolkit.googleapis.com";
 }
 
 /// <summary>Explicit one-turn gate so PTT races cannot overlap, leak, or hide a live turn.</summary>
