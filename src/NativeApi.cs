@@ -23,16 +23,16 @@ internal sealed class NativeApi : IDisposable {
   public NativeApi() : this(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { }
   internal NativeApi(HttpMessageHandler handler) { client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(45) }; }
   public void SignOut() { idToken = null; expires = DateTime.MinValue; }
-  public async Task<Dictionary<string, object>> Projects(System.Threading.CancellationToken cancellation) { return await Authorized(HttpMethod.Get, "/api/projects", null, cancellation).ConfigureAwait(false); }
-  public Task<Dictionary<string, object>> GitHubStatus(System.Threading.CancellationToken cancellation) { return Authorized(HttpMethod.Get, "/api/github/status", null, cancellation); }
+  public async Task<Dictionary<string, object>> Projects(CancellationToken cancellation) { return await Authorized(HttpMethod.Get, "/api/projects", null, cancellation).ConfigureAwait(false); }
+  public Task<Dictionary<string, object>> GitHubStatus(CancellationToken cancellation) { return Authorized(HttpMethod.Get, "/api/github/status", null, cancellation); }
   /// <summary>
   /// The handoff URL is opened in a browser only if it matches exactly. It must be https on the
   /// service host and default port, with no user info or fragment, and a single ticket of 43
   /// URL-safe characters. Any deviation throws before anything is opened.
   /// </summary>
-  public async Task<string> StartGitHub(System.Threading.CancellationToken cancellation) { var response = await Authorized(HttpMethod.Post, "/api/auth/github/start", new { clientType = "native" }, cancellation).ConfigureAwait(false); object value; Uri uri; if (!response.TryGetValue("url", out value) || !(value is string) || !Uri.TryCreate((string)value, UriKind.Absolute, out uri) || uri.Scheme != "https" || uri.Host != "tordatra.com" || !uri.IsDefaultPort || !string.IsNullOrEmpty(uri.UserInfo) || uri.AbsolutePath != "/api/auth/github/browser" || !string.IsNullOrEmpty(uri.Fragment) || !Regex.IsMatch(uri.Query, "^\\?ticket=[A-Za-z0-9_-]{43}$")) throw new IOException("Invalid GitHub browser handoff. No browser was opened."); return uri.AbsoluteUri; }
-  public Task<Dictionary<string, object>> GitHubRepos(System.Threading.CancellationToken cancellation) { return Authorized(HttpMethod.Get, "/api/github/repos", null, cancellation); }
-  public Task<Dictionary<string, object>> DisconnectGitHub(System.Threading.CancellationToken cancellation) { return Authorized(HttpMethod.Post, "/api/github/disconnect", new { }, cancellation); }
+  public async Task<string> StartGitHub(CancellationToken cancellation) { var response = await Authorized(HttpMethod.Post, "/api/auth/github/start", new { clientType = "native" }, cancellation).ConfigureAwait(false); object value; Uri uri; if (!response.TryGetValue("url", out value) || !(value is string) || !Uri.TryCreate((string)value, UriKind.Absolute, out uri) || uri.Scheme != "https" || uri.Host != "tordatra.com" || !uri.IsDefaultPort || !string.IsNullOrEmpty(uri.UserInfo) || uri.AbsolutePath != "/api/auth/github/browser" || !string.IsNullOrEmpty(uri.Fragment) || !Regex.IsMatch(uri.Query, "^\\?ticket=[A-Za-z0-9_-]{43}$")) throw new IOException("Invalid GitHub browser handoff. No browser was opened."); return uri.AbsoluteUri; }
+  public Task<Dictionary<string, object>> GitHubRepos(CancellationToken cancellation) { return Authorized(HttpMethod.Get, "/api/github/repos", null, cancellation); }
+  public Task<Dictionary<string, object>> DisconnectGitHub(CancellationToken cancellation) { return Authorized(HttpMethod.Post, "/api/github/disconnect", new { }, cancellation); }
   static void ProjectId(string id) { if (id == null || !Regex.IsMatch(id, "^[A-Za-z0-9_-]{1,128}$")) throw new ArgumentException("Invalid business identifier."); }
   /// <summary>
   /// The cursor is limited to URL-safe characters before escaping. A null cursor omits the
