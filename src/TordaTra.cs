@@ -66,9 +66,9 @@ internal sealed class NativeVoice : IDisposable
     internal string State { get { return gate.State; } }
 
     /// <summary>
-    /// Milliseconds since year one in UTC; 10,000 ticks make one millisecond.
+    /// Milliseconds since year one in UTC.
     /// </summary>
-    static long Now { get { return DateTime.UtcNow.Ticks / 10000; } }
+    static long Now { get { return DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond; } }
     internal void Listen(string locale)
     {
         if (disposed) return;
