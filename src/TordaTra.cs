@@ -105,7 +105,7 @@ internal sealed class NativeVoice : IDisposable
                 { gate.Stop(Now); status("No speech captured. Tap Voice to try again."); return; }
                 if (!gate.Recognized(epoch)) return;
                 status("Voice captured. Waiting for TordaTra...");
-                this.recognized(utterance);
+                recognized(utterance);
             });
             engine.SetInputToDefaultAudioDevice();
             engine.RecognizeAsync(Rec.RecognizeMode.Single);
